@@ -581,6 +581,8 @@ public class PortraitFixer : MonoBehaviour
             if (f.rt.localScale == f.sScale) f.rt.localScale = f.gScale;
             if (f.rt.anchoredPosition == f.sPos) f.rt.anchoredPosition = f.gPos;
             if (f.rt.sizeDelta == f.sSize) f.rt.sizeDelta = f.gSize;
+            if (f.img.sprite == f.setSprite) f.img.sprite = f.gameSprite;
+            if (f.img.color == f.setColor) f.img.color = f.gameColor;
             // Our own settings from the last frame, now back in place: record them,
             // or the change-detection above keeps fighting an unchanged original.
             f.setFill    = f.img.fillCenter;
@@ -588,6 +590,8 @@ public class PortraitFixer : MonoBehaviour
             f.sScale     = f.rt.localScale;
             f.sPos       = f.rt.anchoredPosition;
             f.sSize      = f.rt.sizeDelta;
+            f.setSprite  = f.img.sprite;
+            f.setColor   = f.img.color;
         }
     }
 
