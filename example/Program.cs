@@ -125,6 +125,7 @@ public static class Program
                 if (t != p.transform) Console.WriteLine("  block " + t.name + ": " + Text(PortraitFixer.WorldRect((RectTransform)t)));
         }
         foreach (KeyValuePair<string, Portrait> c in cards) ShowPortrait(c.Key, c.Value);
+        Console.WriteLine("game input " + (EInput.haltInput ? "halted" : "free"));
         if (PortraitFixPanel.Open)
             for (int i = 0; i < GUI.Controls.Count; i++) Console.WriteLine("  #" + (i + 1) + " " + GUI.Controls[i]);
     }
@@ -135,6 +136,10 @@ public static class Program
         Image img = p.portrait;
         Console.WriteLine(label + ": drawn " + Text(PortraitFixer.DrawnRect(img)) + ", sprite " + img.sprite.rect.width + "x" + img.sprite.rect.height +
             ", material " + img.material.name + ", alpha " + F(p.GetComponent<CanvasGroup>().alpha));
+        // A few of the sprite's pixels along its bottom rows: the test card's edge and checks show in them.
+        Color32[] px = PortraitFixTools.Read(img.sprite);
+        int w = (int)img.sprite.rect.width;
+        Console.WriteLine("  pixels at 0,0 1,1 9,1: " + Px(px[0]) + " " + Px(px[w + 1]) + " " + Px(px[w + 9]));
         foreach (Transform t in p.transform)
         {
             Image f = t.GetComponent<Image>();
@@ -145,5 +150,6 @@ public static class Program
     }
 
     private static string Text(Rect r) { return F(r.x) + "," + F(r.y) + " " + F(r.width) + "x" + F(r.height); }
+    private static string Px(Color32 c) { return c.r + "," + c.g + "," + c.b + "," + c.a; }
     private static string F(float v) { return v.ToString("0.###", CultureInfo.InvariantCulture); }
 }

@@ -72,7 +72,7 @@ namespace ReflexCLI
                 }
                 catch (Exception e) when (e is FormatException || e is OverflowException || e is InvalidCastException)
                 {
-                    return "'" + words[i + 1] + "' is not a " + ps[i].ParameterType.Name + ". Usage: " + usage;
+                    return "'" + words[i + 1] + "' does not convert to " + ps[i].ParameterType.Name + ". Usage: " + usage;
                 }
             }
             try
