@@ -74,8 +74,10 @@ public class PortraitCleaner : MonoBehaviour
 				}
 
 				// The fix is on only when the plugin is enabled, the other-screens setting is on,
-				// and the card is flagged as a portrait.
-				bool on = PortraitFixPlugin.Enabled.Value && PortraitFixPlugin.OtherScreens.Value && IsPortrait;
+				// the card is flagged as a portrait and it is drawn on an overlay canvas.
+				Canvas cv = main.img != null ? main.img.canvas : null;
+				bool on = PortraitFixPlugin.Enabled.Value && PortraitFixPlugin.OtherScreens.Value && IsPortrait
+					&& cv != null && cv.renderMode == RenderMode.ScreenSpaceOverlay;
 
 				Fix(main, on);
 				Fix(hair, on);
