@@ -10,7 +10,6 @@ public static class GameUI
 {
     // The portrait frame's transparent margin in pixels; the game lays its frames out by it.
     private const int FrameMargin = 4;
-    private static Sprite frame, window;
     private static Material material;
 
     // The game's portrait material: its blend shader, with sharpening on.
@@ -54,9 +53,8 @@ public static class GameUI
     // the info column under the portrait. The portrait slot is smaller than 240x320.
     public static DialogDrama OpenConversation(Canvas canvas)
     {
-        if (window == null) window = Placeholder("window", 48, 3, 3, 16, new Color32(70, 60, 50, 255), new Color32(240, 235, 220, 255));
         RectTransform win = Node("DialogDrama", canvas.transform, 0f, 0f, 760f, 380f);
-        Picture("BG", win, 760f, 380f, window, Color.white);
+        Picture("BG", win, 760f, 380f, Placeholder("window", 48, 3, 3, 16, new Color32(70, 60, 50, 255), new Color32(240, 235, 220, 255)), Color.white);
         Block(win, -270f, 50f, 180f, 240f, true, 0.24f, 0.8f);
         Node("Text", win, 100f, 60f, 520f, 220f);
         Node("Choices", win, 100f, -120f, 520f, 110f);
@@ -104,7 +102,7 @@ public static class GameUI
     // overlay image, and a translucent sliced frame on top. The frames lie flush around the slot.
     private static Portrait Block(Transform parent, float x, float y, float w, float h, bool backdrop, float topAlpha, float alpha)
     {
-        if (frame == null) frame = Placeholder("portrait_frame", 32, FrameMargin, 2, 10, new Color32(90, 70, 50, 255), new Color32(235, 225, 200, 255));
+        Sprite frame = Placeholder("portrait_frame", 32, FrameMargin, 2, 10, new Color32(90, 70, 50, 255), new Color32(235, 225, 200, 255));
         RectTransform rt = Node("Portrait", parent, x, y, w, h);
         float fw = w + 2 * FrameMargin, fh = h + 2 * FrameMargin;
         if (backdrop) Picture("Frame", rt, fw, fh, frame, Color.white);
