@@ -5,13 +5,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
+    // Only looks: nothing is drawn here.
     public sealed class GUIStyle
     {
-        public GUIStyle(string name) { this.name = name; }
-
-        public string name { get; private set; }
-
-        public static implicit operator GUIStyle(string name) { return new GUIStyle(name); }
+        public static implicit operator GUIStyle(string name) { return new GUIStyle(); }
     }
 
     public sealed class GUILayoutOption
