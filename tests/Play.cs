@@ -28,7 +28,7 @@ static class Play
         PortraitFixPanel.Open = PortraitFixer.TestCard = PortraitFixer.ProbeArmed = EInput.haltInput = false;
         LayoutStats.Have = false;
         Screen.SetResolution(1920, 1080, true);
-        Root = Path.Combine(Path.GetTempPath(), "portraitfix-tests", Guid.NewGuid().ToString("N"));
+        Root = Path.Combine(Path.GetTempPath(), "portrait-tests", Guid.NewGuid().ToString("N"));
         BepInEx.Paths.BepInExRootPath = Root;
         if (cfg != null)
         {
