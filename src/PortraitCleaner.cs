@@ -159,7 +159,7 @@ public class PortraitCleaner : MonoBehaviour
 			t.anchoredPosition = s.gPos;
 
 			// --- the sprite: resampled to the size it is drawn at ---
-			var r = PortraitFixer.DrawnRect(img);
+			var r = PortraitFixer.DrawnRect(img, s.original);
 			var og = s.original.rect;
 			int bw = (int)System.Math.Round(r.width), bh = (int)System.Math.Round(r.height);
 

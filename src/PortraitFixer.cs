@@ -281,7 +281,7 @@ public class PortraitFixer : MonoBehaviour
                     : target == -2 ? int.MaxValue
                     : target;
 
-            Rect drawn = DrawnRect(main.img);
+            Rect drawn = DrawnRect(main.img, main.original);
             float winPx = drawn.height;
             int maxPx = MaxPictureHeight(block, winPx);
             if (target == -2)
@@ -836,18 +836,20 @@ public class PortraitFixer : MonoBehaviour
 
     // Where the image will actually be drawn, pixels included. GetWorldCorners
     // already has the scale factor in it; preserveAspect then cuts the cell down
-    // to one that keeps the picture's shape, anchored where the pivot says.
-    public static Rect DrawnRect(Image img)
+    // to one that keeps the picture's shape, anchored where the pivot says. The shape is
+    // the given sprite's (the original, so a copy's rounding does not count), else the shown one.
+    public static Rect DrawnRect(Image img, Sprite shape = null)
     {
         RectTransform rt = img.rectTransform;
+        if (shape == null) shape = img.sprite;
         Vector3[] c = corners;
         rt.GetWorldCorners(c);
         float w = c[2].x - c[0].x, h = c[2].y - c[0].y;
         float x = c[0].x, y = c[0].y;
         float dw = w, dh = h;
-        if (img.preserveAspect && img.sprite != null)
+        if (img.preserveAspect && shape != null)
         {
-            Rect s = img.sprite.rect;
+            Rect s = shape.rect;
             // Example: a 200x300 cell with a 100x100 sprite gives f 2, a 200x200 drawn rect, and
             // 100 spare height split by pivot.y.
             float f = Math.Min(w / s.width, h / s.height);

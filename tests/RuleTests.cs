@@ -64,6 +64,13 @@ public class RuleTests
         PortraitFixPlugin.MaxHeight.Value = 700;
         Play.Frames(1);
         Assert.Equal("(x:0.00, y:0.00, width:525.00, height:700.00)", p.portrait.sprite.rect.ToString());
+        // A cap whose 3:4 width rounds up holds from frame to frame.
+        PortraitFixPlugin.MaxHeight.Value = -1;
+        Screen.SetResolution(1920, 1081, true);
+        Play.Frames(20);
+        Assert.Equal(933f, Play.Drawn(p).height, 3);
+        Play.Frames(1);
+        Assert.Equal(933f, Play.Drawn(p).height, 3);
     }
 
     [Fact]
@@ -94,6 +101,11 @@ public class RuleTests
             Play.Frames(1);
             if (f >= 20) Assert.Same(pic, card.portrait.sprite);
         }
+        // A drawn size that is not whole is no trip: the copy's rounded shape does not count.
+        Play.Start(scale: 1.25f);
+        card = Play.Card("sheet", pic);
+        Play.Frames(20);
+        Assert.Equal("(x:0.00, y:0.00, width:188.00, height:250.00)", card.portrait.sprite.rect.ToString());
     }
 
     [Fact]
