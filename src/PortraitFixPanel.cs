@@ -18,6 +18,8 @@ public class PortraitFixPanel : MonoBehaviour
 	{
 		try
 		{
+			// the wait for a new key ends when the panel closes
+			if (!Open) waitingKey = false;
 			if (waitingKey)
 			{
 				foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))

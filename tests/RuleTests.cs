@@ -142,6 +142,19 @@ public class RuleTests
         Input.Press(KeyCode.F9);
         Play.Frames(1);
         Assert.False(PortraitFixPanel.Open);
+        // Closing the panel ends the wait: a key pressed after it is not bound.
+        Input.Press(KeyCode.F9);
+        Play.Frames(1);
+        Play.Click("Button Change");
+        Play.Frames(2);
+        Play.Click("Button Close");
+        Play.Frames(1);
+        Input.Press(KeyCode.W);
+        Play.Frames(1);
+        Input.Press(KeyCode.F9);
+        Play.Frames(1);
+        Assert.True(PortraitFixPanel.Open);
+        Assert.Equal(KeyCode.F9, PortraitFixPlugin.PanelKey.Value);
     }
 
     [Fact]
