@@ -141,7 +141,7 @@ public static class PortraitFixTools {
                     System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, tag + ".png"), crop.EncodeToPNG());
                     Debug.Log("PortraitFix probe: " + tag + ": drawn at " + r.x.ToString("0.###") + "," + r.y.ToString("0.###") + " size " +
                         r.width.ToString("0.###") + "x" + r.height.ToString("0.###") + ", capture from " + x0 + "," + y0 + " " + crop.width + "x" + crop.height +
-                        ", sprite " + img.sprite.rect.width + "x" + img.sprite.rect.height + ", material " + (img.material != null ? img.material.name : "none"));
+                        ", sprite " + (img.sprite != null ? img.sprite.rect.width + "x" + img.sprite.rect.height : "none") + ", material " + (img.material != null ? img.material.name : "none"));
                     // The expected image is written once, during the first mode.
                     if (i == 0 && sprite != null) {
                         Color32[] own = Read(sprite);
