@@ -281,9 +281,7 @@ public class PortraitFixer : MonoBehaviour
                     : target == -2 ? int.MaxValue
                     : target;
 
-            Rect drawn = DrawnRect(main.img, main.original);
-            float winPx = drawn.height;
-            int maxPx = MaxPictureHeight(block, winPx);
+            int maxPx = MaxPictureHeight(block, DrawnRect(main.img, main.original).height);
             if (target == -2)
             {
                 // The largest multiple of 320, up to four, that fits.
@@ -328,17 +326,17 @@ public class PortraitFixer : MonoBehaviour
 
         // How far our size moved the block: pin it back to the game's top left corner,
         // centred on the old place when the dialog is laid out around it.
-        Rect after2 = WorldRect(rt);
-        float dx = after2.width - block.width;
-        float dy = after2.height - block.height;
+        Rect resized = WorldRect(rt);
+        float dx = resized.width - block.width;
+        float dy = resized.height - block.height;
         bool relay = PortraitFixPlugin.Relayout.Value && (dx > 0.5f || dy > 0.5f);
         // Half the growth goes left, so a wider portrait stays centred on its old place. Without
         // relayout it grows rightwards from the pinned corner.
         float shift = relay ? -dx / 2f : 0f;
-        Vector3 offset = new Vector3(block.xMin - after2.xMin + shift + PortraitFixPlugin.OffsetX.Value,
-                                     block.yMax - after2.yMax + PortraitFixPlugin.OffsetY.Value, 0f);
+        Vector3 offset = new Vector3(block.xMin - resized.xMin + shift + PortraitFixPlugin.OffsetX.Value,
+                                     block.yMax - resized.yMax + PortraitFixPlugin.OffsetY.Value, 0f);
         // blockBottom is where the portrait's bottom lands once its top stays at the game's top.
-        if (relay) offset.y += Relayout(block, dx, dy, block.yMax - after2.height);
+        if (relay) offset.y += Relayout(block, dx, dy, block.yMax - resized.height);
         else RestoreLayout();
         if (PortraitFixPlugin.PixelSnap.Value)
         {
@@ -785,13 +783,13 @@ public class PortraitFixer : MonoBehaviour
         return bottom;
     }
 
-    private int MaxPictureHeight(Rect block, float drawn0)
+    private int MaxPictureHeight(Rect block, float drawnHeight)
     {
         int limit = PortraitFixPlugin.MaxHeight.Value;
         // A positive setting is a fixed height, and 0 means no limit. Any other value fits to the
         // screen. A result of 0 means no limit to the caller.
         if (limit > 0) return limit;
-        if (limit == 0 || drawn0 < 1f || block.height < 1f) return 0;
+        if (limit == 0 || drawnHeight < 1f || block.height < 1f) return 0;
 
         DialogDrama dialog = GetComponentInParent<DialogDrama>();
         if (dialog == null) return 0;
@@ -825,7 +823,7 @@ public class PortraitFixer : MonoBehaviour
         }
         // The drawn height scaled by room over block height. Example: 300 drawn, block 400, room
         // 800 gives 600. Never under 16.
-        return Math.Max(16, (int)Math.Floor(drawn0 * height / block.height));
+        return Math.Max(16, (int)Math.Floor(drawnHeight * height / block.height));
     }
 
     public static Rect WorldRect(RectTransform r)
