@@ -10,7 +10,7 @@ using BepInEx.Configuration;
 /// <summary>
 /// Makes Elin dialogue portraits as sharp as they are on disk.
 /// </summary>
-[BepInPlugin("portraitfix.plugin", "Portrait Fix", "1.0.3")]
+[BepInPlugin("portraitfix.plugin", "Portrait Fix", Version)]
 public class PortraitFixPlugin : BaseUnityPlugin
 {
     public const string Version = "1.0.3";

@@ -10,7 +10,7 @@ using ReflexCLI.Attributes;
 public static class PortraitFixConsole {
     [ConsoleCommand("state")]
     public static string State() {
-        return "Portrait Fix 1.0.3 " + (PortraitFixPlugin.Enabled.Value ? "on" : "off") + " (" + PortraitFixer.CachedCopies + " portrait copies cached): size " + PortraitFixPlugin.Size.Value +
+        return "Portrait Fix " + PortraitFixPlugin.Version + " " + (PortraitFixPlugin.Enabled.Value ? "on" : "off") + " (" + PortraitFixer.CachedCopies + " portrait copies cached): size " + PortraitFixPlugin.Size.Value +
             ", material " + PortraitFixPlugin.MaterialMode.Value + ", overlay " + PortraitFixPlugin.Overlay.Value + ", backdrop " + PortraitFixPlugin.Backdrop.Value +
             " frame margins " + string.Join(",", Array.ConvertAll(PortraitFixPlugin.Extras, delegate(int x) { return x.ToString(); })) + ", max height " + PortraitFixPlugin.MaxHeight.Value +
             ", skin " + PortraitFixPlugin.Skin.Value + ", reserve info " + PortraitFixPlugin.ReserveInfo.Value +
@@ -76,7 +76,7 @@ public static class PortraitFixConsole {
         // Portrait heights are 320, 640, 960 and 1280, with width at 3/4 of that (k=3 gives
         // 720x960). "fits" is checked against the current screen.
         for (int k = 1; k <= 4; k++) {
-            int h = 320 * k;
+            int h = PortraitFixPlugin.StandardHeight * k;
             l.Add("  " + k + "x (" + (int)Math.Round(h * 0.75f) + "x" + h + "): " + LayoutStats.NeedW(h) + " x " + LayoutStats.NeedH(h) +
                 (LayoutStats.NeedH(h) <= Screen.height && LayoutStats.NeedW(h) <= Screen.width ? "  fits" : ""));
         }

@@ -291,14 +291,14 @@ public class PortraitFixer : MonoBehaviour
                     art = maxPx;
                     // Example: maxPx 1000 gives 960 (3 x 320). Below 320, maxPx itself is used.
                     for (int d = 4; d >= 1; d--)
-                        if (320 * d <= maxPx) { art = 320 * d; break; }
+                        if (PortraitFixPlugin.StandardHeight * d <= maxPx) { art = PortraitFixPlugin.StandardHeight * d; break; }
                 }
             }
             if (maxPx > 0) art = Math.Min(art, maxPx);
             // When nothing limits the fit, or the result is under 16 pixels, the source height is
             // used.
             if (art == int.MaxValue || art < 16) art = (int)src.height;
-            art = Math.Min(art, 4096);   // the texture limit
+            art = Math.Min(art, PortraitFixPlugin.MaxDrawnHeight);   // the texture limit
 
             // Width keeps the source aspect. Example: a 640x960 source at art 480 gives artW 320.
             int artW = Math.Max(1, (int)Math.Round(src.width * art / src.height));
