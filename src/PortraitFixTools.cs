@@ -107,10 +107,10 @@ public static class PortraitFixTools {
             float until = Time.realtimeSinceStartup + 2f;
             while (Time.realtimeSinceStartup < until) yield return null;
             if (img == null || !img.isActiveAndEnabled) { Debug.Log("PortraitFix probe: the conversation closed, nothing captured"); yield break; }
-            string dir = System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "portraitfix_probe");
-            System.IO.Directory.CreateDirectory(dir);
+            string dir = Path.Combine(BepInEx.Paths.BepInExRootPath, "portraitfix_probe");
+            Directory.CreateDirectory(dir);
             id = string.IsNullOrEmpty(id) ? "portrait" : id;
-            foreach (char b in System.IO.Path.GetInvalidFileNameChars()) id = id.Replace(b, '_');
+            foreach (char b in Path.GetInvalidFileNameChars()) id = id.Replace(b, '_');
             // Taken once, before any mode is switched, so the expected image and every capture
             // refer to the same sprite.
             Sprite sprite = img.sprite;
@@ -138,17 +138,16 @@ public static class PortraitFixTools {
                     crop.SetPixels(shot.GetPixels(x0, y0, x1 - x0, y1 - y0));
                     crop.Apply();
                     string tag = id + "_" + modes[i];
-                    System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, tag + ".png"), crop.EncodeToPNG());
+                    File.WriteAllBytes(Path.Combine(dir, tag + ".png"), crop.EncodeToPNG());
                     Debug.Log("PortraitFix probe: " + tag + ": drawn at " + r.x.ToString("0.###") + "," + r.y.ToString("0.###") + " size " +
                         r.width.ToString("0.###") + "x" + r.height.ToString("0.###") + ", capture from " + x0 + "," + y0 + " " + crop.width + "x" + crop.height +
                         ", sprite " + (img.sprite != null ? img.sprite.rect.width + "x" + img.sprite.rect.height : "none") + ", material " + (img.material != null ? img.material.name : "none"));
                     // The expected image is written once, during the first mode.
                     if (i == 0 && sprite != null) {
-                        Color32[] own = Read(sprite);
                         Texture2D exp = new Texture2D((int)sprite.rect.width, (int)sprite.rect.height, TextureFormat.RGBA32, false);
-                        exp.SetPixels32(own);
+                        exp.SetPixels32(Read(sprite));
                         exp.Apply();
-                        System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, id + "_expected.png"), exp.EncodeToPNG());
+                        File.WriteAllBytes(Path.Combine(dir, id + "_expected.png"), exp.EncodeToPNG());
                         UnityEngine.Object.Destroy(exp);
                     }
                     // The window region: the dialog together with its BG.
@@ -168,7 +167,7 @@ public static class PortraitFixTools {
                             Texture2D wtex = new Texture2D(wx1 - wx0, wy1 - wy0, TextureFormat.RGBA32, false);
                             wtex.SetPixels(shot.GetPixels(wx0, wy0, wx1 - wx0, wy1 - wy0));
                             wtex.Apply();
-                            System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, tag + "_window.png"), wtex.EncodeToPNG());
+                            File.WriteAllBytes(Path.Combine(dir, tag + "_window.png"), wtex.EncodeToPNG());
                             UnityEngine.Object.Destroy(wtex);
                         }
                     }

@@ -596,8 +596,7 @@ public class PortraitFixer : MonoBehaviour
     private void RestoreAll()
     {
         RestoreFrames();
-        Slot[] slots = new Slot[] { main, hair };
-        foreach (Slot s in slots)
+        foreach (Slot s in new[] { main, hair })
         {
             if (s.img == null) continue;
             // Only put back while our copy is still showing.
@@ -994,7 +993,7 @@ public class PortraitFixer : MonoBehaviour
                 float r = 0, g = 0, b = 0, a = 0;
                 for (int k = first; k <= last; k++)
                 {
-                    float w = Math.Min(hi, k + 1f) - Math.Max(lo, (float)k);
+                    float w = Math.Min(hi, k + 1f) - Math.Max(lo, k);
                     if (w <= 0) continue;
                     int o = horizontal ? (line * n + k) * 4 : (k * lines + line) * 4;
                     r += src[o] * w; g += src[o + 1] * w; b += src[o + 2] * w; a += src[o + 3] * w;
@@ -1007,10 +1006,10 @@ public class PortraitFixer : MonoBehaviour
 
     // How far in from each edge the frame sprite's opaque part starts, measured along
     // the middle row and column; cached per sprite.
-    static UnityEngine.Vector4 FramePadding(Sprite sp)
+    static Vector4 FramePadding(Sprite sp)
     {
-        if (sp == null) return UnityEngine.Vector4.zero;
-        UnityEngine.Vector4 have;
+        if (sp == null) return Vector4.zero;
+        Vector4 have;
         if (padCache.TryGetValue(sp.GetInstanceID(), out have)) return have;
         int w = (int)sp.rect.width, h = (int)sp.rect.height;
         Color32[] px = PortraitFixTools.Read(sp);
