@@ -216,14 +216,12 @@ public class PortraitCleaner : MonoBehaviour
 			// move the image so that it starts on whole pixels
 			if (PortraitFixPlugin.PixelSnap.Value)
 			{
-				{
-					var q = PortraitFixer.DrawnRect(img);
-					// For example, x = 100.4 gives dx = 0.4, so the image moves 0.4 left. On an
-					// overlay canvas, world position is in screen pixels.
-					float dx = q.x - Mathf.Round(q.x), dy = q.y - Mathf.Round(q.y);
-					if (Mathf.Abs(dx) > 0.01f || Mathf.Abs(dy) > 0.01f)
-						t.position -= new Vector3(dx, dy, 0f);
-				}
+				var q = PortraitFixer.DrawnRect(img);
+				// For example, x = 100.4 gives dx = 0.4, so the image moves 0.4 left. On an
+				// overlay canvas, world position is in screen pixels.
+				float dx = q.x - Mathf.Round(q.x), dy = q.y - Mathf.Round(q.y);
+				if (Mathf.Abs(dx) > 0.01f || Mathf.Abs(dy) > 0.01f)
+					t.position -= new Vector3(dx, dy, 0f);
 			}
 
 			// This is recorded after snapping, so the check above recognises it next frame.
