@@ -40,12 +40,12 @@ public static class PortraitFixTools {
         RenderTexture prev = RenderTexture.active;
         Graphics.Blit(tex, rt);
         RenderTexture.active = rt;
-        Texture2D one = new Texture2D(w, h, TextureFormat.RGBA32, false);
-        one.ReadPixels(new Rect(x0, y0, w, h), 0, 0);
+        Texture2D readBack = new Texture2D(w, h, TextureFormat.RGBA32, false);
+        readBack.ReadPixels(new Rect(x0, y0, w, h), 0, 0);
         RenderTexture.active = prev;
         RenderTexture.ReleaseTemporary(rt);
-        Color32[] result = one.GetPixels32();
-        UnityEngine.Object.Destroy(one);
+        Color32[] result = readBack.GetPixels32();
+        UnityEngine.Object.Destroy(readBack);
         return result;
     }
 
